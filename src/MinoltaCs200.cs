@@ -441,7 +441,7 @@ namespace SysaRia
                     string Ss = Recv_Dat.ToString();
 
                     //OKじゃない場合はエラーで終了
-                    if (Ss.Substring(2) == "OK")
+                    if (Ss.Substring(0, 2) == "OK")
                     {
                         // measure_time is the measuring time taken from reply characters 6 and 7,
                         // in seconds.
