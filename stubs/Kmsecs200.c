@@ -41,15 +41,15 @@ int read64_usb(int index, char *dat, int timeout, int read_len)
 {
     if (!light_attached())
         return -3;
-    if (0 == strcmp(command, "MES"))
+    if (0 == strcmp(command, "MES")) {
         snprintf(dat, read_len, "OK00,001\r\n");
-    else if (0 == strcmp(command, "MDR") && not_ready) {
+    } else if (0 == strcmp(command, "MDR") && not_ready) {
         snprintf(dat, read_len, "ER10\r\n");
         not_ready = 0;
-    }
-    else if (0 == strcmp(command, "MDR"))
+    } else if (0 == strcmp(command, "MDR")) {
         snprintf(dat, read_len, "OK00,0,0,0,0,0,0,0,0,%.2f,%.4f,%.4f\r\n", Y, x, y);
-    else
+    } else {
         snprintf(dat, read_len, "OK00\r\n");
+    }
     return (int)strlen(dat);
 }
