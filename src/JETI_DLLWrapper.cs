@@ -454,7 +454,7 @@ namespace SysaRia
                 ret = NativeJETIDLLMethods.JETI_MeasureEx( dwDevice, INTEGRATION_TIME, 3, WAVELENGTH_STEP );
                 if (0 != ret)
                 {
-                    Console.WriteLine("Measurement retuen code error!\nError code 0x{0}\n", ret);
+                    Console.WriteLine("Measurement retuen code error!\nError code 0x{0:X}\n", ret);
                     // This return inside try still releases the lock through finally.
                     return false;
                 }
@@ -468,7 +468,7 @@ namespace SysaRia
                     ret = NativeJETIDLLMethods.JETI_MeasureStatusEx(dwDevice, out status);
                     if (0 != ret)
                     {
-                        Console.WriteLine("Could not determine measurement status!\nError code 0x{0}\nPress any key to continue...", ret);
+                        Console.WriteLine("Could not determine measurement status!\nError code 0x{0:X}\nPress any key to continue...", ret);
                         return false;
                     }
                     // avoid dead lock
@@ -544,7 +544,7 @@ namespace SysaRia
                 
                 if (0 != ret)
                 {
-                    Console.WriteLine("Measurement retuen code error!\nError code 0x{0}\n", ret);
+                    Console.WriteLine("Measurement retuen code error!\nError code 0x{0:X}\n", ret);
                     return false;
                 }
 
@@ -556,7 +556,7 @@ namespace SysaRia
                     ret = NativeJETIDLLMethods.JETI_MeasureStatusEx(dwDevice, out status);
                     if (0 != ret)
                     {
-                        Console.WriteLine("Could not determine measurement status!\nError code 0x{0}", ret);
+                        Console.WriteLine("Could not determine measurement status!\nError code 0x{0:X}", ret);
                         return false;
                     }
                     // avoid dead lock
@@ -597,9 +597,12 @@ namespace SysaRia
             {
                 // End Measurement "Spectra data => xyY", "BE_Y => Y_3"
                 ret = NativeJETIDLLMethods.JETI_PhotoEx(dwDevice, START_WAVELENGTH, END_WAVELENGTH, out Y);
-                // ret is overwritten here, so a failure of JETI_PhotoEx is not seen by the success
-                // check below.
-                ret = NativeJETIDLLMethods.JETI_ChromxyEx(dwDevice, START_WAVELENGTH, END_WAVELENGTH, out x, out y);
+                // The chromaticity is fetched only after the photometric value succeeded, so a
+                // failure of either reaches the success check below.
+                if (ret == ReturnCodeList.SUCCESS)
+                {
+                    ret = NativeJETIDLLMethods.JETI_ChromxyEx(dwDevice, START_WAVELENGTH, END_WAVELENGTH, out x, out y);
+                }
                 
             }
             finally
@@ -642,8 +645,7 @@ namespace SysaRia
         /// </summary>
         public bool setSyncPerformMeasurment(uint dwDevice)
         {
-            // This method always returns true, whichever branch runs and whatever error codes come
-            // back.
+            // Returns false when the cycle configuration that a branch sets fails.
             bool boOptTrigg = false;
             uint cycTime = 0; // Tsync
             uint errCode = 0;
@@ -664,7 +666,7 @@ namespace SysaRia
             {
                 Console.WriteLine( "setSyncPerformMeasurment()::Could not determine sync frequency or no optical trigger available!" );
                 errCode = NativeJETIDLLMethods.JETI_SetCycTimeConf(dwDevice, 65535);
-                return true;
+                return errCode == ReturnCodeList.SUCCESS;
             }
             else
             {
@@ -672,8 +674,11 @@ namespace SysaRia
                 errCode = NativeJETIDLLMethods.JETI_SetCycModeConf(dwDevice, 1);
                 // Cycle mode 1 is set first and then the measured cycle time, which turns on
                 // synchronised measuring.
-                errCode = NativeJETIDLLMethods.JETI_SetCycTimeConf(dwDevice, cycTime);
-                return true;
+                if (errCode == ReturnCodeList.SUCCESS)
+                {
+                    errCode = NativeJETIDLLMethods.JETI_SetCycTimeConf(dwDevice, cycTime);
+                }
+                return errCode == ReturnCodeList.SUCCESS;
             }
         }
 

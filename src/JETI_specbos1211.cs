@@ -134,8 +134,7 @@ namespace SysaRia
             // Measure at calibration patterns.
             if( this.is_need_sync )
             {
-                // setSyncPerformMeasurment always returns true, so this early return of 1 never
-                // happens.
+                // A failed sync configuration ends the read with 1.
                 bool set_sync = this.jeti_control.setSyncPerformMeasurment(this.dwDevice);
                 if( false == set_sync) return 1;
             }

@@ -75,6 +75,18 @@ namespace SysaRia.Tests
         }
 
         [Fact]
+        public void JETI_specbos1211_EndsTheReadWhenTheLuminanceFails()
+        {
+            Light(TWO_READINGS);
+            JETI_specbos1211 probe = new JETI_specbos1211("COM1", 2);
+            Assert.True(Connect(probe));
+            Light("0.25,0.5,-1");
+            CIExyY xyY = new CIExyY();
+            Assert.Equal(ProbeStatus.ILLEGAL_DATA, probe.read(ref xyY));
+            probe.Close();
+        }
+
+        [Fact]
         public void JETI_DLLWrapper_MeasuresXYZ()
         {
             Light("0.25,0.5,100");
