@@ -559,8 +559,7 @@ namespace SysaRia
                     float cx = float.Parse(Rary[10], CultureInfo.InvariantCulture);
                     //色度Y	11
                     float cy = float.Parse(Rary[11], CultureInfo.InvariantCulture);
-                    // Only x and y are set from the reply; x4 and y4 stay 0, and read averages x4
-                    // and y4.
+                    // Setting x and y sets x4 and y4 too, which read averages.
                     xyY.Y = Lv;
                     xyY.x = cx;
                     xyY.y = cy;
@@ -712,14 +711,16 @@ namespace SysaRia
             cs200.closePipe();
         }
         /// <summary>
-        /// Results of remoteOn and setMesasureSpeed are ignored; init always reports true. Speed 6
-        /// corresponds to the 0.5 s setting.
+        /// Reports false when remoteOn or setMesasureSpeed fails. Speed 6 corresponds to the 0.5 s
+        /// setting.
         /// </summary>
         public bool init()
         {
-            cs200.remoteOn();
-            cs200.setMesasureSpeed(6);
-            return true;
+            if (!cs200.remoteOn())
+            {
+                return false;
+            }
+            return cs200.setMesasureSpeed(6);
         }
 
         public int getWait()
@@ -739,7 +740,8 @@ namespace SysaRia
         }
         /// <summary>
         /// Triggers and reads average_number samples and averages them with integer division for x4
-        /// and y4. The trigger result is not checked, and the method always returns 0.
+        /// and y4. A failed trigger, or the zeroed result of a failed data read, ends the read with
+        /// ILLEGAL_DATA and leaves xyY unchanged.
         /// </summary>
         public int read(ref CIExyY xyY)
         {
@@ -754,8 +756,15 @@ namespace SysaRia
                 arry_xyY[i] = new CIExyY();
 
                 /// CS200にUSBからのコマンドで測定を取得する
-                cs200.measureTrigger();
+                if (!cs200.measureTrigger())
+                {
+                    return ProbeStatus.ILLEGAL_DATA;
+                }
                 arry_xyY[i] = cs200.measureData(ReadLvxyMode);
+                if (0 == arry_xyY[i].x4 && 0 == arry_xyY[i].y4 && 0 == arry_xyY[i].Y)
+                {
+                    return ProbeStatus.ILLEGAL_DATA;
+                }
             }
             //--------------------------------------
             //平均値を求める
@@ -765,8 +774,7 @@ namespace SysaRia
             float sY = 0;
             for (int i = 0; i < average_number; ++i)
             {
-                // measureData leaves x4 and y4 at 0, so these sums stay 0 unless CIExyY derives x4
-                // and y4 from x and y.
+                // measureData sets x and y, from which CIExyY derives x4 and y4.
                 s4x += arry_xyY[i].x4;
                 s4y += arry_xyY[i].y4;
                 sY += arry_xyY[i].Y;

@@ -114,6 +114,18 @@ namespace SysaRia.Tests
         }
 
         [Fact]
+        public void MinoltaCs200_EndsTheReadWhenTheProbeStopsAnswering()
+        {
+            Light(TWO_READINGS);
+            MinoltaCs200 probe = new MinoltaCs200(2);
+            Assert.True(Connect(probe));
+            Light(null);
+            CIExyY xyY = new CIExyY();
+            Assert.Equal(ProbeStatus.ILLEGAL_DATA, probe.read(ref xyY));
+            probe.Close();
+        }
+
+        [Fact]
         public void MinoltaCs200Wrapper_MeasureTriggerAcceptsTheOkReply()
         {
             Light(TWO_READINGS);
