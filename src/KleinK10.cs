@@ -120,8 +120,7 @@ namespace SysaRia
         // Slot_read : 베이스 슬롯의 실제 차트 판독 처리 
         public Int32 read( ref CIExyY xyY )
         {
-            // A reading is skipped while the port is closed, and its zeroed entry still counts in
-            // the average.
+            // A closed port ends the whole read with NO_PROBE, and xyY is left unchanged.
             CIExyY[] k10_xyY = new CIExyY[this.average_number];
 
             for( int i = 0; i < this.average_number; ++i )
@@ -154,6 +153,10 @@ namespace SysaRia
                         // left unchanged.
                         return 2;
                     }
+                }
+                else
+                {
+                    return ProbeStatus.NO_PROBE;
                 }
 
             }

@@ -156,6 +156,17 @@ namespace SysaRia.Tests
         }
 
         [Fact]
+        public void KleinK10_EndsTheReadWhileThePortIsClosed()
+        {
+            Light(TWO_READINGS);
+            KleinK10 probe = new KleinK10("COM3", 2);
+            Assert.True(probe.isConnected());
+            probe.Close();
+            CIExyY xyY = new CIExyY();
+            Assert.Equal(ProbeStatus.NO_PROBE, probe.read(ref xyY));
+        }
+
+        [Fact]
         public void MinoltaUsb_AveragesTheReadingsWithTheOffsetsAdded()
         {
             Light(TWO_READINGS);
