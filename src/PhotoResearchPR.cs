@@ -456,9 +456,9 @@ namespace SysaRia
                 }
                 else
                 {
-                    // Clearing is_open makes the next call open the port again.
-                    is_connect = false;
-                    is_open = false;
+                    // Closing the port clears is_connect and is_open, so the next call opens the
+                    // port again.
+                    ForceClose();
                 }
             }
             return is_connect;
@@ -475,9 +475,9 @@ namespace SysaRia
             // null.
             com_name = null;
 
-            ManagementClass pro_sets = new ManagementClass("Win32_SerialPort");
+            using (ManagementClass pro_sets = new ManagementClass("Win32_SerialPort"))
             //　そのクラスのインスタンスを取得する。
-            ManagementObjectCollection properties = pro_sets.GetInstances();
+            using (ManagementObjectCollection properties = pro_sets.GetInstances())
             using (ManagementObjectCollection.ManagementObjectEnumerator property_enumeratoer = properties.GetEnumerator())
             {
                 while (property_enumeratoer.MoveNext())

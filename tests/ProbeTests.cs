@@ -237,6 +237,24 @@ namespace SysaRia.Tests
         }
 
         [Fact]
+        public void PhotoResearchPR_ConnectsAgainWhenItsPortIsListedAgain()
+        {
+            using (Device device = new Device("pr_device", TWO_READINGS))
+            {
+                string listed = "PR Instrument (COM5)=" + device.Port;
+                Environment.SetEnvironmentVariable("WIN32_SERIALPORT", listed);
+                PhotoResearchPR probe = new PhotoResearchPR(2);
+                Assert.True(Connect(probe));
+                Environment.SetEnvironmentVariable("WIN32_SERIALPORT", null);
+                Assert.False(probe.isConnected());
+                Environment.SetEnvironmentVariable("WIN32_SERIALPORT", listed);
+                Assert.True(Connect(probe));
+                probe.Close();
+                Environment.SetEnvironmentVariable("WIN32_SERIALPORT", null);
+            }
+        }
+
+        [Fact]
         public void Pm5639_ReadsTheLinesItSends()
         {
             using (Device device = new Device("pm5639_device", "0.25,0.5,100"))

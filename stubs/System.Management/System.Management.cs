@@ -22,7 +22,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -34,6 +34,10 @@ namespace System.Management
         public ManagementObjectEnumerator GetEnumerator()
         {
             return new ManagementObjectEnumerator(objects.GetEnumerator());
+        }
+
+        public void Dispose()
+        {
         }
 
         public class ManagementObjectEnumerator : IDisposable
@@ -61,7 +65,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         private readonly string path;
 
@@ -83,6 +87,10 @@ namespace System.Management
                 }
             }
             return new ManagementObjectCollection(ports);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
