@@ -257,12 +257,13 @@ namespace SysaRia
             }
 
             string tmp;
-            // A line arriving within TIME_OUT counts as proof of the link; a failed read clears
-            // both flags so later reads fail without touching the port.
-            if (!readMessage(out tmp))
+            // A line arriving within TIME_OUT counts as proof of the link. A failed read, or a null
+            // line from a port that was lost, clears is_connect; is_open follows the port, so a
+            // port still open is put back in remote mode by the next call.
+            if (!readMessage(out tmp) || null == tmp)
             {
                 is_connect = false;
-                is_open = false;
+                is_open = serialPort.IsOpen;
             }
             return is_connect;
         }

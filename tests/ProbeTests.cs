@@ -213,6 +213,12 @@ namespace SysaRia.Tests
                 }
             }
 
+            /// <summary>Sends the device program a signal, such as STOP or CONT.</summary>
+            public void Signal(string name)
+            {
+                Process.Start("kill", "-" + name + " " + process.Id).WaitForExit();
+            }
+
             public void Dispose()
             {
                 process.Kill();
@@ -262,6 +268,23 @@ namespace SysaRia.Tests
                 Pm5639 probe = new Pm5639(device.Port, 9600, 2);
                 Assert.True(Connect(probe));
                 AssertRead(probe, 2500, 5000, 100f);
+                probe.Close();
+            }
+        }
+
+        [Fact]
+        public void Pm5639_ConnectsAgainAfterAReadTimesOut()
+        {
+            using (Device device = new Device("pm5639_device", "0.25,0.5,100"))
+            {
+                Pm5639 probe = new Pm5639(device.Port, 9600, 2);
+                Assert.True(Connect(probe));
+                device.Signal("STOP");
+                CIExyY xyY = new CIExyY();
+                Assert.Equal(ProbeStatus.NO_PROBE, probe.read(ref xyY));
+                Assert.False(probe.isConnected());
+                device.Signal("CONT");
+                Assert.True(Connect(probe));
                 probe.Close();
             }
         }
