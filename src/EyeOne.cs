@@ -23,7 +23,7 @@ namespace SysaRia {
 		/// </summary>
 		public void SetSingleEmissionMode() {
 			lock (sync_access_i1) {
-				NativeEyeOneMethods.I1_SetOption("MeasurementMode".ToCharArray(), "SingleEmission".ToCharArray());
+				NativeEyeOneMethods.I1_SetOption("MeasurementMode", "SingleEmission");
 			}
 		}
 
@@ -32,7 +32,7 @@ namespace SysaRia {
 		/// </summary>
 		public void SetIlluminationKey() {
 			lock (sync_access_i1) {
-				NativeEyeOneMethods.I1_SetOption("Colorimetric.Illumination".ToCharArray(), "Emission".ToCharArray());
+				NativeEyeOneMethods.I1_SetOption("Colorimetric.Illumination", "Emission");
 			}
 		}
 
@@ -41,7 +41,7 @@ namespace SysaRia {
 		/// </summary>
 		public void SetObserverKey() {
 			lock (sync_access_i1) {
-				NativeEyeOneMethods.I1_SetOption("Colorimetric.Observer".ToCharArray(), "TwoDegree".ToCharArray());
+				NativeEyeOneMethods.I1_SetOption("Colorimetric.Observer", "TwoDegree");
 			}
 		}
 
@@ -50,7 +50,7 @@ namespace SysaRia {
 		/// </summary>
 		public void SetColorSpaceKey() {
 			lock (sync_access_i1) {
-				NativeEyeOneMethods.I1_SetOption("ColorSpaceDescription.Type".ToCharArray(), "CIExyY".ToCharArray());
+				NativeEyeOneMethods.I1_SetOption("ColorSpaceDescription.Type", "CIExyY");
 			}
 		}
 
@@ -184,7 +184,7 @@ namespace SysaRia {
 			/// <param name="pszValue"></param>
 			/// <returns></returns>
 			[DllImport("EyeOne.dll")]
-			public static extern int I1_SetOption(Char[] pszKey, Char[] pszValue);
+			public static extern int I1_SetOption(string pszKey, string pszValue);
 
 			/// <summary>
 			/// I1_Calibrateメソッドの定義
@@ -369,8 +369,8 @@ namespace SysaRia {
 					float sx = 0, sy = 0, LY = 0;
 					eyeone.GetTriStimulus(out sx, out sy, out LY);
 					// Eye Oneで取得した値に、引数のofsを足す。丸め処理も入れてint型に格納
-					ret[j].x4 = (int)(sx * 10000f) + (offset_x3 * 10);
-					ret[j].y4 = (int)(sy * 10000f) + (offset_y3 * 10);
+					ret[j].x4 = (int)(sx * 10000f + 0.5f) + (offset_x3 * 10);
+					ret[j].y4 = (int)(sy * 10000f + 0.5f) + (offset_y3 * 10);
 					// The Y offset is added in whole luminance units.
 					ret[j].Y = LY + (float)(offset_Y);
 				} else {
