@@ -134,9 +134,9 @@ namespace SysaRia
             // Measure at calibration patterns.
             if( this.is_need_sync )
             {
-                // A failed sync configuration ends the read with 1.
+                // A failed sync configuration ends the read with NO_PROBE.
                 bool set_sync = this.jeti_control.setSyncPerformMeasurment(this.dwDevice);
-                if( false == set_sync) return 1;
+                if( false == set_sync) return ProbeStatus.NO_PROBE;
             }
 
             // Jeti Measurment value Get
@@ -165,9 +165,9 @@ namespace SysaRia
                }
                else
                {
-                   // Any single failed reading ends the whole read with code 2, and xyY is left
-                   // unchanged.
-                   return 2;
+                   // Any single failed reading ends the whole read with ILLEGAL_DATA, and xyY is
+                   // left unchanged.
+                   return ProbeStatus.ILLEGAL_DATA;
                }
             }
             
@@ -191,7 +191,7 @@ namespace SysaRia
             xyY.y4 = tmp_y4 / this.average_number;
             xyY.Y = tmp_Y / this.average_number;
 
-            return 0;
+            return ProbeStatus.OK;
         }
 
         public string getMessageString( string situation )

@@ -149,9 +149,9 @@ namespace SysaRia
                     else
                     {
                         Console.WriteLine("Error:" + measure.errorstring);
-                        // Any single failed reading ends the whole read with code 2, and xyY is
-                        // left unchanged.
-                        return 2;
+                        // Any single failed reading ends the whole read with ILLEGAL_DATA, and xyY
+                        // is left unchanged.
+                        return ProbeStatus.ILLEGAL_DATA;
                     }
                 }
                 else
@@ -178,7 +178,7 @@ namespace SysaRia
             xyY.y4 = tmp_y4 / this.average_number;
             xyY.Y = tmp_Y / this.average_number;
 
-            return 0;
+            return ProbeStatus.OK;
         }
 
         public string getMessageString(string situation)

@@ -784,7 +784,7 @@ namespace SysaRia
             xyY.x4 = s4x / average_number;
             xyY.y4 = s4y / average_number;
             xyY.Y = sY / average_number;
-            return 0;
+            return ProbeStatus.OK;
         }
         public string getMessageString(string situation)
         {

@@ -137,7 +137,7 @@ namespace SysaRia
         }
         /// <summary>
         /// Each Measure call runs under the access lock; the probe values are read after it.
-        /// Returns 2 on the first COM error and leaves xyY unchanged in that case.
+        /// Returns ILLEGAL_DATA on the first COM error and leaves xyY unchanged in that case.
         /// </summary>
         public int read(ref CIExyY xyY)
         {
@@ -159,7 +159,7 @@ namespace SysaRia
                     catch (Exception e)
                     {
                         Console.WriteLine(e.Message);
-                        return 2;
+                        return ProbeStatus.ILLEGAL_DATA;
                     }
                 }
                 try
@@ -174,7 +174,7 @@ namespace SysaRia
                 catch (Exception e)
                 {
                     Console.WriteLine("Minolta probe error::{0}", e.Message);
-                    return 2;
+                    return ProbeStatus.ILLEGAL_DATA;
                 }
             }
 
@@ -195,7 +195,7 @@ namespace SysaRia
             xyY.x4 = s4x / average_number;
             xyY.y4 = s4y / average_number;
             xyY.Y = sY / average_number;
-            return 0;
+            return ProbeStatus.OK;
         }
         public string getMessageString(string situation)
         {

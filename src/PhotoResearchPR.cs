@@ -286,8 +286,8 @@ namespace SysaRia
             return true;
         }
         /// <summary>
-        /// Returns 1 when the read fails, 2 when the reply is missing, rejected or all zeros, and 0
-        /// with the averaged values on success. xyY is changed only on success.
+        /// Returns NO_PROBE when the read fails, ILLEGAL_DATA when the reply is missing, rejected or
+        /// all zeros, and OK with the averaged values on success. xyY is changed only on success.
         /// </summary>
         public int read(ref CIExyY xyY)
         {
@@ -316,14 +316,14 @@ namespace SysaRia
                 if (!probe_error)
                 {
                     /// ここは後で停止命令を受けるようにUIスレッドとかなんとかいじらないといけないだろうな。
-                    return 1;
+                    return ProbeStatus.NO_PROBE;
                 }
                 // A null reply follows an InvalidOperationException that closed the port, so the
                 // probe is treated as gone.
                 if (null == recv_message)
                 {
                     is_connect = false;
-                    return 2;
+                    return ProbeStatus.ILLEGAL_DATA;
                 }
                 // Splitting on 'e' separates each mantissa from its exponent, e.g.
                 // "00000,0,1.234e+02,..." gives field 2 = "1.234" and field 3 = "+02".
@@ -338,12 +338,12 @@ namespace SysaRia
                 }
                 else
                 {
-                    return 2;
+                    return ProbeStatus.ILLEGAL_DATA;
                 }
                 /// PRは電文でnc = 0でくるそうじゃないか。
                 if ((0 == arry_xyY[i].x) && (0 == arry_xyY[i].y) && (0 == arry_xyY[i].Y))
                 {
-                    return 2;
+                    return ProbeStatus.ILLEGAL_DATA;
                 }
             }
             //--------------------------------------
@@ -362,7 +362,7 @@ namespace SysaRia
             xyY.x4 = s4x / average_number;
             xyY.y4 = s4y / average_number;
             xyY.Y = sY / average_number;
-            return 0;
+            return ProbeStatus.OK;
         }
         /// <summary>
         /// リーダから取得した文字列から変換して戻す

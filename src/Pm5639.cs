@@ -118,8 +118,8 @@ namespace SysaRia
         }
 
         /// <summary>
-        /// Returns 0 when xyY is filled with the average, 1 when a line could not be read, and 2
-        /// when the data was missing, short or all zero.
+        /// Returns OK when xyY is filled with the average, NO_PROBE when a line could not be read,
+        /// and ILLEGAL_DATA when the data was missing, short or all zero.
         /// </summary>
         public int read(ref CIExyY xyY)
         {
@@ -142,13 +142,13 @@ namespace SysaRia
                     string dummy;
                     if (!readMessage(out dummy))
                     {
-                        return 1;
+                        return ProbeStatus.NO_PROBE;
                     }
                     System.Console.WriteLine("dummy[{0}] -> data[{1}]", j, dummy);
                 }
                 if (!readMessage(out tmp))
                 {
-                    return 1;
+                    return ProbeStatus.NO_PROBE;
                 }
                 System.Console.WriteLine(tmp);
                 // readMessage reports success with a null message when the port threw
@@ -156,13 +156,13 @@ namespace SysaRia
                 if (null == tmp)
                 {
                     is_connect = false;
-                    return 2;
+                    return ProbeStatus.ILLEGAL_DATA;
                 }
 
                 string[] mesure = tmp.Split(new char[] { ',' });
                 if (mesure.Length < 3)
                 {
-                    return 2;
+                    return ProbeStatus.ILLEGAL_DATA;
                 }
 
                 float xx, yy, YY;
@@ -176,7 +176,7 @@ namespace SysaRia
                 // run.
                 if (0 == xyy[i].x && 0 == xyy[i].y && 0 == xyy[i].Y)
                 {
-                    return 2;
+                    return ProbeStatus.ILLEGAL_DATA;
                 }
             }
 
@@ -196,7 +196,7 @@ namespace SysaRia
             xyY.y4 = y / average_number;
             xyY.Y = Y / average_number;
 
-            return 0;
+            return ProbeStatus.OK;
         }
 
         public string getMessageString(string situation)
