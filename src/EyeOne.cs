@@ -81,8 +81,7 @@ namespace SysaRia {
 			lock (sync_access_i1) {
 				ret = NativeEyeOneMethods.I1_Calibrate();
 			}
-			// 0 = eNoError
-			return ret == 0;
+			return ret == (int)I1_ErrorType.eNoError;
 		}
 
 		/// <summary>
@@ -100,8 +99,7 @@ namespace SysaRia {
 				// including an error, counts as pressed.
 				ret = NativeEyeOneMethods.I1_KeyPressed();
 			}
-			// 4 = eKeyNotPressed
-			return ret != 4;
+			return ret != (int)I1_ErrorType.eKeyNotPressed;
 		}
 
 		/// <summary>
@@ -114,8 +112,7 @@ namespace SysaRia {
 				// Only 0 (eNoError) counts as success, and read() stops at the first failure.
 				ret = NativeEyeOneMethods.I1_TriggerMeasurement();
 			}
-			// 0 = eNoError
-			return ret == 0;
+			return ret == (int)I1_ErrorType.eNoError;
 		}
 
 		/// <summary>

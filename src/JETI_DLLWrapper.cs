@@ -251,7 +251,7 @@ namespace SysaRia
                 ret = seach_connect_probe( ref connect_device );
 
                 // Error 또는 연결 Probe 수량이 0 일때.
-                if ( !(ret != 0 || 1 > connect_device) )
+                if ( !(ret != ReturnCodeList.SUCCESS || 1 > connect_device) )
                 {
                     // 성공
                     return true;
@@ -266,7 +266,7 @@ namespace SysaRia
                 ret = check_probe_connection( dwDevice, ref connect_probe_type );
 
                 // Error 또는 연결 Probe 의 type 이 다를때.
-                if (!( ret != 0 || PROBE_TYPE_SPECBOS_1211 != connect_probe_type ))
+                if (!( ret != ReturnCodeList.SUCCESS || PROBE_TYPE_SPECBOS_1211 != connect_probe_type ))
                 {
                     // 성공
                     return true;
@@ -375,7 +375,7 @@ namespace SysaRia
             }
 
             // Open
-            if ((0 != connect_device) && (ret == 0))
+            if ((0 != connect_device) && (ret == ReturnCodeList.SUCCESS))
             {
                 Monitor.Enter(sysnc_access_specbos1211);
                 try
@@ -452,7 +452,7 @@ namespace SysaRia
                 // Averaging is fixed at 3 here, unlike measuredDataxyY, which passes
                 // MEASURE_AVERAGING.
                 ret = NativeJETIDLLMethods.JETI_MeasureEx( dwDevice, INTEGRATION_TIME, 3, WAVELENGTH_STEP );
-                if (0 != ret)
+                if (ReturnCodeList.SUCCESS != ret)
                 {
                     Console.WriteLine("Measurement retuen code error!\nError code 0x{0:X}\n", ret);
                     // This return inside try still releases the lock through finally.
@@ -466,7 +466,7 @@ namespace SysaRia
                     // The loop polls until the device reports that the measurement is no longer
                     // running.
                     ret = NativeJETIDLLMethods.JETI_MeasureStatusEx(dwDevice, out status);
-                    if (0 != ret)
+                    if (ReturnCodeList.SUCCESS != ret)
                     {
                         Console.WriteLine("Could not determine measurement status!\nError code 0x{0:X}\nPress any key to continue...", ret);
                         return false;
@@ -542,7 +542,7 @@ namespace SysaRia
                 // choose.
                 ret = NativeJETIDLLMethods.JETI_MeasureEx(dwDevice, INTEGRATION_TIME, MEASURE_AVERAGING, WAVELENGTH_STEP);
                 
-                if (0 != ret)
+                if (ReturnCodeList.SUCCESS != ret)
                 {
                     Console.WriteLine("Measurement retuen code error!\nError code 0x{0:X}\n", ret);
                     return false;
@@ -554,7 +554,7 @@ namespace SysaRia
                 do
                 {
                     ret = NativeJETIDLLMethods.JETI_MeasureStatusEx(dwDevice, out status);
-                    if (0 != ret)
+                    if (ReturnCodeList.SUCCESS != ret)
                     {
                         Console.WriteLine("Could not determine measurement status!\nError code 0x{0:X}", ret);
                         return false;

@@ -150,7 +150,7 @@ namespace SysaRia
             }
 
             // Only 0 counts as success; every negative driver code is reported as plain false.
-            if (0 == ret)
+            if (ConstDataCode.NoError == ret)
             {
                 /// 正常
                 return true;
@@ -596,7 +596,7 @@ namespace SysaRia
                 //-----------------------------------------------------
                 Monitor.Exit(sysnc_access_cs200);
             }
-            if (0 == ret)
+            if (ConstDataCode.NoError == ret)
             {
                 //正常
                 return true;
@@ -789,7 +789,7 @@ namespace SysaRia
         public string getMessageString(string situation)
         {
  
-            if (situation == "calibrate")
+            if (situation == Resources.GET_MESSAGE_CALIBRATE)
             {
                 return "";
             }

@@ -391,7 +391,7 @@ namespace SysaRia
         }
         public string getMessageString(string situation)
         {
-            if (situation == "calibrate")
+            if (situation == Resources.GET_MESSAGE_CALIBRATE)
             {
                 return "";
             }

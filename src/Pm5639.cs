@@ -201,7 +201,7 @@ namespace SysaRia
 
         public string getMessageString(string situation)
         {
-            if (situation == "calibrate")
+            if (situation == Properties.Resources.GET_MESSAGE_CALIBRATE)
             {
                 return "";
             }
