@@ -61,7 +61,7 @@ namespace SysaRia {
 		public bool IsConnect() {
 			// I1_IsConnected returns 0 when connected, and any other value counts as not
 			// connected.
-			int ret = 1;
+			int ret;
 			lock (sync_access_i1) {
 				ret = NativeEyeOneMethods.I1_IsConnected();
 			}
@@ -369,7 +369,7 @@ namespace SysaRia {
 					ret[j].x4 = (int)(sx * 10000f + 0.5f) + (offset_x3 * 10);
 					ret[j].y4 = (int)(sy * 10000f + 0.5f) + (offset_y3 * 10);
 					// The Y offset is added in whole luminance units.
-					ret[j].Y = LY + (float)(offset_Y);
+					ret[j].Y = LY + offset_Y;
 				} else {
 					// 計測できなかった
 					return ProbeStatus.ILLEGAL_DATA;
@@ -379,7 +379,7 @@ namespace SysaRia {
 			float sum_Y;
 			sum_x = 0;
 			sum_y = 0;
-			sum_Y = (float)(0.0);
+			sum_Y = 0f;
 			// 計算して返す
 			for (int i = 0;  i < average_number; ++i) {
 				sum_x += ret[i].x4;

@@ -443,7 +443,6 @@ namespace SysaRia
 
             // Jeti Probe
             // Start measuring
-            ret = 0x0;
             bool status = false;
             int roop_cnt = 0;
             Monitor.Enter( sysnc_access_specbos1211 );
@@ -531,7 +530,6 @@ namespace SysaRia
             // Jeti Probe
             // Get measured calculated xyY data
             // Start measuring
-            ret = 0x0;
             bool status = false;
             int roop_cnt = 0;
             Monitor.Enter(sysnc_access_specbos1211);

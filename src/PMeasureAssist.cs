@@ -131,9 +131,9 @@ namespace SysaRia {
 				xyY.y4 = (int)(Y / XYZ * 10000 + 0.5);
 				xyY.Y = Y;
 			} else {
-				xyY.x = (float)(0.0);
-				xyY.y = (float)(0.0);
-				xyY.Y = (float)(0.0);
+				xyY.x = 0f;
+				xyY.y = 0f;
+				xyY.Y = 0f;
 			}
 			return xyY;
 		}
@@ -154,7 +154,7 @@ namespace SysaRia {
 	/// </summary>
 	#region class DetectStatus
 	internal class DetectStatus {
-		private const float threshold = (float)(30);	// 検出時の閾値
+		private const float threshold = 30f;	// 検出時の閾値
 		// 状態
 		public bool black;
 		private int bitY;			// 輝度が閾値以上なら1
@@ -190,13 +190,13 @@ namespace SysaRia {
 				// val の白
 				if ( black ) {
 					// black 指定のとき、検出結果有効。
-					this.bitValid |= (int)1;
+					this.bitValid |= 1;
 				}
-				this.bitY |= (int)1;
+				this.bitY |= 1;
 			} else {
 				if ( !black ) {
 					// black 指定でないとき、検出結果有効。
-					this.bitValid |= (int)1;
+					this.bitValid |= 1;
 				}
 			}
 		}
@@ -208,10 +208,8 @@ namespace SysaRia {
 				if ( false == patternDetected ) {
 					// Detection needs the last four calls all valid and the low four bitY bits
 					// equal to 1010, meaning bright, dark, bright, dark from oldest to newest.
-					int bitv = (bitValid & 15);
-					if ( 15 == bitv ) {
-						int bity = (bitY & 15);
-						if (10 == bity) {
+					if ( 15 == (bitValid & 15) ) {
+						if (10 == (bitY & 15)) {
 							// 0b1010の時、
 							patternDetected = true;
 						}

@@ -226,7 +226,7 @@ namespace SysaRia
             lock (sync_pr_probe)
             {
                 /// FW1.xxに古いPRプローブがエラーを覚えてしまって書き込みエラーになるのを防止
-                bool team = sendMessage(CLEAR_ERROR);
+                sendMessage(CLEAR_ERROR);
                 string ret;
                 readMessage(out ret);
             }
@@ -238,8 +238,7 @@ namespace SysaRia
         /// <returns></returns>
         private bool remoteControlOn()
         {
-            bool team = sendMessage(REMOTE_MODE_ON);
-            return team;
+            return sendMessage(REMOTE_MODE_ON);
         }
         /// <summary>
         /// プローブのリモートコントロールモードの有無を返す。
@@ -252,7 +251,7 @@ namespace SysaRia
             string response_ok = null;
             lock (sync_pr_probe)
             {
-                bool team = sendMessage("PHOTO\n");
+                sendMessage("PHOTO\n");
                 readMessage(out response_ok);
             }
             if (null != response_ok)
@@ -577,9 +576,6 @@ namespace SysaRia
             {
                 return false;
             }
-            // This buffer is not used; reading goes through ReadTo.
-            byte[] Prprobe_recv_message = new byte[80]; // 受信データ配列
-
             try
             {
                 // ReadTo removes the newline from the returned text.
@@ -608,7 +604,7 @@ namespace SysaRia
         {
             try
             {
-                string team = serialPort.ReadExisting();
+                serialPort.ReadExisting();
             }
             catch (Exception e)
             {

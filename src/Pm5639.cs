@@ -124,7 +124,6 @@ namespace SysaRia
         public int read(ref CIExyY xyY)
         {
             string tmp;
-            bool hr = false;
             // average_number must be at least 1; with zero no samples are read and the integer
             // division below throws.
             CIExyY[] xyy = new CIExyY[average_number];
@@ -299,7 +298,6 @@ namespace SysaRia
                 return false;
             }
 
-            byte[] readBuffer = new byte[80];
             try
             {            
                     message = serialPort.ReadTo("\r");
@@ -326,7 +324,7 @@ namespace SysaRia
             {
                 // Everything already buffered is dropped so the reads below only see lines that
                 // arrive afterwards.
-                string dummy = serialPort.ReadExisting();
+                serialPort.ReadExisting();
             }
             catch (Exception e)
             {
