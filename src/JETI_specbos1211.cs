@@ -143,14 +143,14 @@ namespace SysaRia
             CIExyY[] jeti_xyY = new CIExyY[this.average_number];
 
 // JETI Probe
-            for( int foo = 0; foo < this.average_number; foo++ )
+            for( int i = 0; i < this.average_number; i++ )
             {
                 // CMD 수행 가능한 상태인가?
                 // 1. sync 없이 측정 할 수 있는가?
                 this.jeti_control.getSyncPerformMeasurment(dwDevice);
                 
                 // Measure
-                jeti_xyY[foo] = new CIExyY();
+                jeti_xyY[i] = new CIExyY();
                 // Each reading goes through getSyncPerformMeasurment before it runs.
                 float read_x, read_y, read_Y;
                 // measuredDataxyY can return true after a swallowed exception, in which case the
@@ -159,9 +159,9 @@ namespace SysaRia
 
                if( read_value)
                {
-                   jeti_xyY[foo].x = read_x;
-                   jeti_xyY[foo].y = read_y;
-                   jeti_xyY[foo].Y = read_Y;
+                   jeti_xyY[i].x = read_x;
+                   jeti_xyY[i].y = read_y;
+                   jeti_xyY[i].Y = read_Y;
                }
                else
                {
@@ -177,11 +177,11 @@ namespace SysaRia
             // give 3.
             int tmp_x4 = 0, tmp_y4 = 0;
             float tmp_Y = 0;
-            for( int foo = 0; foo < this.average_number; foo++)
+            for( int i = 0; i < this.average_number; i++)
             {
-                tmp_x4 += jeti_xyY[foo].x4;
-                tmp_y4 += jeti_xyY[foo].y4;
-                tmp_Y  += jeti_xyY[foo].Y;
+                tmp_x4 += jeti_xyY[i].x4;
+                tmp_y4 += jeti_xyY[i].y4;
+                tmp_Y  += jeti_xyY[i].Y;
             }
 
 

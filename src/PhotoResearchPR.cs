@@ -302,17 +302,16 @@ namespace SysaRia
                 arry_xyY[i] = new CIExyY();
 
                 /// ここで受信X、Y、Zの3刺激値
-                bool probe_error = false;
+                bool read_ok = false;
                 string recv_message;
                 lock (sync_pr_probe)
                 {
                     /// 発行
                     sendMessage(GET_XYZ_DATA_COMMAND);
                     /// 受信
-                    probe_error = readMessage(out recv_message);
+                    read_ok = readMessage(out recv_message);
                 }
-                // readMessage returns true on success, so here false means the read failed.
-                if (!probe_error)
+                if (!read_ok)
                 {
                     /// ここは後で停止命令を受けるようにUIスレッドとかなんとかいじらないといけないだろうな。
                     return ProbeStatus.NO_PROBE;
@@ -509,14 +508,14 @@ namespace SysaRia
         {
             /// 受信文字列
             string recv_message;
-            bool error = false;
+            bool read_ok = false;
             // Returns the readMessage success flag: true means a reply arrived.
             lock (sync_pr_probe)
             {
                 sendMessage(GET_STATUS);
-                error = readMessage(out recv_message);
+                read_ok = readMessage(out recv_message);
             }
-            if (error)
+            if (read_ok)
             {
                 return true;
             }
@@ -621,13 +620,13 @@ namespace SysaRia
             // Expects a two-field reply such as "D011,PR655_PS" and returns the part after the
             // comma, or null for any other shape.
             string recv_message;
-            bool error;
+            bool read_ok;
             lock (sync_pr_probe)
             {
                 sendMessage(GET_INSTRUMENT_MODEL);
-                error = readMessage(out recv_message);
+                read_ok = readMessage(out recv_message);
             }
-            if (!error)
+            if (!read_ok)
             {
                 return null;
             }
