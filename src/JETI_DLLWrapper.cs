@@ -3,8 +3,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 
-using SysaRia;
-
 namespace SysaRia
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.IO.Ports;
-using System.Management;
 using System.Threading;
 
 namespace SysaRia
