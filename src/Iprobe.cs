@@ -28,9 +28,6 @@ namespace SysaRia
 		/** 接続確認 **/
 		bool isConnected();
 
-        /// <summary>
-        /// Property name kept as declared; implementations store the flag and return it unchanged.
-        /// </summary>
         bool needCalinration
         {
             get;
