@@ -99,12 +99,12 @@ namespace SysaRia
             {
                 /// 発色面のためにProveを下に向けて測定する時はmode2にして起いた方が良い
                 connect_ca_obj.SyncMode = 3.0f;
-                // Setting RemoteMode to 0 and then to 1 forces the meter through a fresh change
-                // into remote mode.
                 connect_ca_obj.AveragingMode = 2;
                 connect_ca_obj.DisplayDigits = 1;
                 /// アナログ出力電圧範囲を2.5Vに設定
                 connect_ca_obj.SetAnalogRange(2.5f, 2.5f);
+                // Setting RemoteMode to 0 and then to 1 forces the meter through a fresh change
+                // into remote mode.
                 /// OFF
                 connect_ca_obj.RemoteMode = 0;
                 /// ON リモートコントロールでCA210のLCD表示部にremoteってでるねー

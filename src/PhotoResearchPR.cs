@@ -147,10 +147,10 @@ namespace SysaRia
                 serialPort.StopBits = StopBits.One;
                 /// Denied is_open is false when time-out error is occured.
                 serialPort.ReadTimeout = TIME_OUT_SEARCH; // 500ms 
-                // Open can throw; in that case is_open stays false and the exception reaches the
-                // caller.
                 serialPort.Handshake = System.IO.Ports.Handshake.RequestToSend;
 
+                // Open can throw; in that case is_open stays false and the exception reaches the
+                // caller.
                 serialPort.Open();
                 is_open = true;
             }
