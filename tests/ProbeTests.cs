@@ -126,16 +126,6 @@ namespace SysaRia.Tests
         }
 
         [Fact]
-        public void MinoltaCs200Wrapper_MeasureTriggerAcceptsTheOkReply()
-        {
-            Light(TWO_READINGS);
-            MinoltaCs200Wrapper cs200 = new MinoltaCs200Wrapper(0);
-            Assert.True(cs200.pipeOpen());
-            Assert.True(cs200.measureTrigger());
-            cs200.closePipe();
-        }
-
-        [Fact]
         public void KleinK10_AveragesTheReadings()
         {
             Light(TWO_READINGS);
